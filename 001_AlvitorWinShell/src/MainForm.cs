@@ -299,8 +299,8 @@ internal sealed class MainForm : Form
         _ = Task.Run(async () =>
         {
             // Buffer size 1 and shared read access let the log be read while still being written.
-            await using var fs = new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
-            await using var err = new FileStream(log + ".err", FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
+            using var fs = new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
+            using var err = new FileStream(log + ".err", FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
             await Task.WhenAll(_node.StandardOutput.BaseStream.CopyToAsync(fs), _node.StandardError.BaseStream.CopyToAsync(err));
         });
     }

@@ -46,7 +46,7 @@ internal sealed class WindowsUpdater : IDisposable
             // A declared length over the cap fails before any body is read; an absent length falls
             // through to the counted loop below.
             if (response.Content.Headers.ContentLength is > MaxManifestBytes) throw new InvalidDataException("更新信息过大");
-            await using Stream stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using Stream stream = await response.Content.ReadAsStreamAsync(timeout.Token);
             using MemoryStream buffer = new();
             byte[] chunk = new byte[8192]; int read;
             while ((read = await stream.ReadAsync(chunk, timeout.Token)) != 0)
@@ -93,8 +93,8 @@ internal sealed class WindowsUpdater : IDisposable
             // A declared length that differs from the manifest size fails before any bytes are
             // written.
             if (response.Content.Headers.ContentLength is long length && length != manifest.Size) throw new InvalidDataException("安装包大小不符，已停止更新");
-            await using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
-            await using FileStream output = new(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true);
+            using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using FileStream output = new(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true);
             using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             byte[] bytes = new byte[65536]; long total = 0; int count;
             while ((count = await input.ReadAsync(bytes, timeout.Token)) != 0)
@@ -115,7 +115,7 @@ internal sealed class WindowsUpdater : IDisposable
     private async Task InstallAsync(WinUpdateManifest manifest, string installer)
     {
         // Verify the exact downloaded file immediately before handing it to Setup.exe.
-        await using (FileStream stream = new(installer, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true))
+        using (FileStream stream = new(installer, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true))
         {
             // The file sat on disk between download and install, so size and hash are checked
             // again on the bytes about to run.
