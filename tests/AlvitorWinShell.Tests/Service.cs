@@ -51,6 +51,34 @@ public sealed class Service : IDisposable
     /// <summary>The scripts the shell ran in the page, as the stand-in logs them.</summary>
     internal static string Scripts(WebView2 web) => web.Controls.OfType<TextBox>().Single(box => box.Multiline).Text;
 
+    private static readonly Lazy<SynchronizationContext> Ui = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new Thread(() =>
+        {
+            ready.SetResult(new WindowsFormsSynchronizationContext());
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
+    /// <summary>
+    /// Runs the body on one Windows Forms UI thread with its message loop, where the shell runs its
+    /// bridge, so that each await comes back to that thread.
+    /// </summary>
+    public static void OnUiThread(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Ui.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception error) { done.SetException(error); }
+        }, null);
+        done.Task.GetAwaiter().GetResult();
+    }
+
     public static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
 
     public void Dispose()
