@@ -42,7 +42,7 @@ internal sealed class WinUpdateManifest
             manifestText = feed.RootElement.GetProperty("manifest").GetString()!;
             signature = Convert.FromBase64String(feed.RootElement.GetProperty("signature").GetString()!);
         }
-        catch (Exception e) when (e is JsonException or InvalidOperationException or KeyNotFoundException or FormatException or ArgumentNullException)
+        catch (Exception)
         {
             throw new InvalidDataException("更新信息格式无效，已停止更新");
         }
@@ -66,7 +66,7 @@ internal sealed class WinUpdateManifest
             string notes = root.GetProperty("notes").GetString() ?? throw new InvalidDataException("更新说明无效，已停止更新");
             return new WinUpdateManifest(version, minVersion, url, size, sha256, notes);
         }
-        catch (Exception e) when (e is JsonException or InvalidOperationException or KeyNotFoundException or ArgumentNullException or FormatException)
+        catch (Exception e) when (e is not InvalidDataException)
         {
             throw new InvalidDataException("更新信息格式无效，已停止更新");
         }

@@ -12,7 +12,6 @@ const token = process.env.ALVITOR_NATIVE_TOKEN || '';
 // The video and image types of the shell's own file filter.
 const kinds = { '.mp4': 'video', '.m4v': 'video', '.mov': 'video', '.webm': 'video',
   '.png': 'image', '.jpg': 'image', '.jpeg': 'image', '.webp': 'image', '.gif': 'image', '.bmp': 'image' };
-const folders = new Map();
 
 const newId = () => crypto.randomBytes(16).toString('hex');
 const isFolder = (p) => typeof p === 'string' && path.isAbsolute(p) && fs.existsSync(p) && fs.statSync(p).isDirectory();
@@ -28,10 +27,8 @@ function collect(file, assets) {
 
 const routes = {
   'export-folder': ({ path: folder }) => {
-    if (!isFolder(folder)) return [400, { error: '导出文件夹不存在，请重新选择' }];
-    const id = newId();
-    folders.set(id, folder);
-    return [200, { id, path: folder }];
+    if (!isFolder(folder)) return [400, { error: '所选文件夹不存在或不是绝对路径，请重新选择' }];
+    return [200, { id: newId(), path: folder }];
   },
   'dual-purchases/folder': (body) => routes['export-folder'](body),
   'dual-purchases/open': ({ id }) =>
