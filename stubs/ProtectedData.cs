@@ -19,9 +19,6 @@ public static class ProtectedData
     private const int NonceSize = 12;
     private const int TagSize = 16;
 
-    private static string KeyPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "protected-data.key");
-
     public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
     {
         var sealedData = new byte[NonceSize + TagSize + userData.Length];
@@ -43,18 +40,19 @@ public static class ProtectedData
 
     private static byte[] UserKey()
     {
-        if (!File.Exists(KeyPath))
+        var keyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "protected-data.key");
+        if (!File.Exists(keyPath))
         {
             var key = RandomNumberGenerator.GetBytes(32);
             try
             {
-                using var file = new FileStream(KeyPath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
+                using var file = new FileStream(keyPath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
                 file.Write(key);
                 return key;
             }
-            catch (IOException) when (File.Exists(KeyPath)) { }
+            catch (IOException) when (File.Exists(keyPath)) { }
         }
-        var stored = File.ReadAllBytes(KeyPath);
+        var stored = File.ReadAllBytes(keyPath);
         return stored.Length == 32 ? stored : throw new CryptographicException("The protection key is not valid.");
     }
 }

@@ -9,11 +9,8 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
-        {
-            if (userDataFolder is not null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment());
-        }
+        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null) =>
+            Task.FromResult(new CoreWebView2Environment());
     }
 
     public sealed class CoreWebView2
@@ -132,14 +129,8 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void ShowAddress(string uri) => OnUiThread(() => _address.Text = uri);
+        internal void ShowAddress(string uri) => _address.Text = uri;
 
-        internal void Log(string script) => OnUiThread(() => _log.AppendText(script + Environment.NewLine));
-
-        private void OnUiThread(Action action)
-        {
-            if (IsHandleCreated && InvokeRequired) BeginInvoke(action);
-            else action();
-        }
+        internal void Log(string script) => _log.AppendText(script + Environment.NewLine);
     }
 }
