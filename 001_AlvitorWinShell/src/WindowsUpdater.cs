@@ -64,7 +64,7 @@ internal sealed class WindowsUpdater : IDisposable
             {
                 // When the feed is not newer but an update was demanded, tell the user the
                 // required version is not yet published instead of "up to date".
-                if (manual) MessageBox.Show(_owner, requireUpdate ? "更新信息尚未提供所需版本，请稍后重试或从官网下载。" : "已是最新版本。", "检查更新");
+                if (manual) MessageBox.Show(_owner, _requireUpdate ? "更新信息尚未提供所需版本，请稍后重试或从官网下载。" : "已是最新版本。", "检查更新");
                 return;
             }
             // Required if demanded or if the running version is below the manifest's minimum
