@@ -191,9 +191,8 @@ internal sealed class MainForm : Form
         var current = _web.CoreWebView2.Source;
         if (_closing || !NativeBridgePolicy.IsControllerUrl(current, _url)) return;
         if (!OutputForm.IsOutputUrl(e.Uri, _url)) { NativeBridgePolicy.TryOpenPaymentUrl(e.Uri); return; }
-        var existing = _output;
         // A live output window is reused and brought forward rather than opening a second one.
-        if (existing?.IsDisposed == false)
+        if (_output?.IsDisposed == false)
         {
             if (_output.WindowState == FormWindowState.Minimized) _output.WindowState = FormWindowState.Normal;
             _output.Activate();
@@ -236,24 +235,24 @@ internal sealed class MainForm : Form
             if (!ReferenceEquals(sender, _web.CoreWebView2) || !NativeBridgePolicy.IsControllerUrl(e.Source, _url) || e.Source != _web.CoreWebView2.Source) return;
             if (_url is null || !Uri.TryCreate(e.Source, UriKind.Absolute, out var source) || !Uri.TryCreate(_url, UriKind.Absolute, out var baseUri) || source.Scheme != baseUri.Scheme || source.Host != baseUri.Host || source.Port != baseUri.Port) return;
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
-            var body = doc.RootElement;
+            var message = doc.RootElement;
             // A message posted as a JSON string is parsed a second time, so both object and
             // stringified payloads carry the same handler/body shape.
-            if (body.ValueKind == JsonValueKind.String) body = JsonDocument.Parse(body.GetString()!).RootElement.Clone();
-            var id = body.GetProperty("handler").GetString() ?? "";
-            var json = body.TryGetProperty("body", out var b) ? b : default;
+            if (message.ValueKind == JsonValueKind.String) message = JsonDocument.Parse(message.GetString()!).RootElement.Clone();
+            var handler = message.GetProperty("handler").GetString() ?? "";
+            var body = message.TryGetProperty("body", out var value) ? value : default;
             // Fullscreen actions for the output window are swallowed here, so they never reach the
             // bridge from the controller.
-            if (id == "projectFiles" && json.ValueKind == JsonValueKind.Object && json.TryGetProperty("action", out var action) && action.GetString() is "toggleOutputFullscreen" or "exitOutputFullscreen") return;
+            if (handler == "projectFiles" && body.ValueKind == JsonValueKind.Object && body.TryGetProperty("action", out var action) && action.GetString() is "toggleOutputFullscreen" or "exitOutputFullscreen") return;
             // Update checks can arrive either as their own handler or as a projectFiles action;
             // both go to the updater, and "required" is true only for a JSON true value.
-            if ((id == "checkNativeUpdates" || id == "projectFiles" && json.ValueKind == JsonValueKind.Object && json.TryGetProperty("action", out var updateAction) && updateAction.GetString() == "checkNativeUpdates") && _updater is not null)
+            if ((handler == "checkNativeUpdates" || handler == "projectFiles" && body.ValueKind == JsonValueKind.Object && body.TryGetProperty("action", out var updateAction) && updateAction.GetString() == "checkNativeUpdates") && _updater is not null)
             {
-                var required = json.ValueKind == JsonValueKind.Object && json.TryGetProperty("required", out var requiredValue) && requiredValue.ValueKind == JsonValueKind.True;
+                var required = body.ValueKind == JsonValueKind.Object && body.TryGetProperty("required", out var requiredValue) && requiredValue.ValueKind == JsonValueKind.True;
                 await _updater.CheckAsync(true, required);
                 return;
             }
-            await _bridge!.HandleAsync(id, json);
+            await _bridge!.HandleAsync(handler, body);
         }
         catch (Exception) { }
     }
@@ -282,7 +281,7 @@ internal sealed class MainForm : Form
         info.Environment["ALVITOR_PRODUCT_MODE"] = "live";
         // Port 0 lets the server pick a free port, which WaitForUrlAsync later reads from the log.
         info.Environment["ALVITOR_PORT"] = "0";
-        info.Environment["ALVITOR_NATIVE_TOKEN"] = _nativeToken!;
+        info.Environment["ALVITOR_NATIVE_TOKEN"] = _nativeToken;
         info.Environment["ALVITOR_LIBRARY_FILE"] = Path.Combine(_dataDir, "material-library.json");
         info.Environment["ALVITOR_LEGACY_LYRICS_DIR"] = BridgeRouter.LegacyLyricsDirectory;
         info.Environment["ALVITOR_LEGACY_JOBS_DIR"] = Path.Combine(Path.GetDirectoryName(BridgeRouter.LegacyLyricsDirectory)!, ".customer-live-jobs");

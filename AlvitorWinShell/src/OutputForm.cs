@@ -64,9 +64,9 @@ internal sealed class OutputForm : Form
         {
             if (e.Source != Web.CoreWebView2.Source || !IsOutputUrl(e.Source, _baseUrl)) return;
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
-            var body = doc.RootElement;
-            if (body.ValueKind == JsonValueKind.String) body = JsonDocument.Parse(body.GetString()!).RootElement.Clone();
-            if (body.GetProperty("handler").GetString() != "projectFiles" || !body.TryGetProperty("body", out var json) || json.ValueKind != JsonValueKind.Object || !json.TryGetProperty("action", out var action)) return;
+            var message = doc.RootElement;
+            if (message.ValueKind == JsonValueKind.String) message = JsonDocument.Parse(message.GetString()!).RootElement.Clone();
+            if (message.GetProperty("handler").GetString() != "projectFiles" || !message.TryGetProperty("body", out var body) || body.ValueKind != JsonValueKind.Object || !body.TryGetProperty("action", out var action)) return;
             switch (action.GetString())
             {
                 case "toggleOutputFullscreen":
