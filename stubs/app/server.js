@@ -20,8 +20,9 @@ function collect(file, assets) {
   const stat = fs.statSync(file);
   if (stat.isDirectory()) {
     for (const name of fs.readdirSync(file).sort()) collect(path.join(file, name), assets);
-  } else if (kinds[path.extname(file).toLowerCase()]) {
-    assets.push({ id: newId(), name: path.basename(file), kind: kinds[path.extname(file).toLowerCase()], size: stat.size });
+  } else {
+    const kind = kinds[path.extname(file).toLowerCase()];
+    if (kind) assets.push({ id: newId(), name: path.basename(file), kind, size: stat.size });
   }
 }
 
